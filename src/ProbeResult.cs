@@ -1,0 +1,10 @@
+namespace Fenlator {
+    internal class ProbeResult {
+        public Editability Where;
+        public string Detail = "";
+        /// <summary>
+        /// -1 means no timing was recorded.
+        /// </summary>
+        public int Ms = -1;
+    }
+}
