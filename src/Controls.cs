@@ -584,8 +584,8 @@ namespace Fenlator {
     }
 
     //  ─────────────────────  TRẠNG THÁI  ─────────────────────
-    //  Ba kiểu: trung tính (không vẽ gì), thành công, lỗi.
-    internal enum ChipKind { Idle, Ok, Error }
+    //  Bốn kiểu: trung tính (không vẽ gì), thành công, lỗi, đang chạy.
+    internal enum ChipKind { Idle, Ok, Error, Busy }
 
     internal class StatusChip : XControl {
         ChipKind kind;

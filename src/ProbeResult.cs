@@ -1,4 +1,6 @@
 namespace Fenlator {
+    internal enum Editability { Unknown, Editable, ReadOnly }
+
     internal class ProbeResult {
         public Editability Where;
         public string Detail = "";

@@ -237,4 +237,40 @@ namespace Fenlator
             return sb.ToString();
         }
     }
+
+    static class Program
+    {
+        [STAThread]
+        static void Main()
+        {
+            // Chi mot ban chay: ban thu hai nho ban dang chay mo cai dat roi thoat.
+            IntPtr running = Native.FindWindow(null, MsgWindow.Title);
+            if (running != IntPtr.Zero)
+            {
+                Native.PostMessage(running, MsgWindow.WM_OPEN_SETTINGS, IntPtr.Zero, IntPtr.Zero);
+                return;
+            }
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
+            Application.ThreadException += (s, e) => Crash(e.Exception);
+            AppDomain.CurrentDomain.UnhandledException += (s, e) => Crash(e.ExceptionObject as Exception);
+
+            Paths.MoveFromOldName();
+            App.Cfg = Settings.Load();
+            L.Set(App.Cfg.UiLanguage);
+            Theme.Apply(App.Cfg.Theme);
+            App.Glossary.Load();
+            App.History.Load();
+            App.Start();
+            Application.Run();
+        }
+
+        static void Crash(Exception ex)
+        {
+            Log.Write("Lỗi: " + ex);
+            MessageBox.Show(L.T("Fenlator gặp lỗi và đã ghi vào log:\n\n") + (ex != null ? ex.Message : ""), Brand.Name,
+                MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
+    }
 }

@@ -404,7 +404,7 @@ namespace Fenlator
             key.RightGlyphClick += (s, e) => { key.Password = !key.Password; key.RightGlyph = key.Password ? "\uE890" : "\uED1A"; };
             // Any edit makes the earlier check result out of date, so the chip and the error text
             // are cleared.
-            key.Changed += (s, e) => { cfg.ApiKey = key.Text.Trim(); status.Set(ChipKind.None, ""); err.Text = ""; Save(); };
+            key.Changed += (s, e) => { cfg.ApiKey = key.Text.Trim(); status.Set(ChipKind.Idle, ""); err.Text = ""; Save(); };
             link.Click += (s, e) => App.OpenUrl("https://aistudio.google.com/apikey");
             Action runCheck = async () =>
             {
