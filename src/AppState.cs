@@ -7,7 +7,7 @@ using System.Windows.Forms;
 namespace Fenlator
 {
     /// <summary>What the whole program shares: settings, stores, hotkeys, tray and the windows it opens.</summary>
-    internal static class App
+    internal static partial class App
     {
         public static Settings Cfg = Settings.CreateDefault();
         public static readonly GlossaryStore Glossary = new GlossaryStore();
@@ -69,6 +69,7 @@ namespace Fenlator
             watcher = new KeyboardWatcher(ui);
             watcher.IntervalMs = Cfg.DoubleTapMs;
             bool hooked = watcher.Start();
+            Route();
             L.Changed += BuildTrayMenu;
 
             tray = new NotifyIcon();
@@ -348,8 +349,11 @@ namespace Fenlator
             History.Add(new HistoryItem { Src = r.Source, Dst = r.Target, Original = r.Original, Translation = r.Translation, Image = r.Image, Fix = r.Fix });
         }
 
-        /// <summary>Pastes text into the chat window h with Ctrl+V; the text stays on the clipboard either way.</summary>
-        public static async void PasteInto(IntPtr h, string text, string okMessage = null)
+        /// <summary>
+        /// Pastes text into the chat window h with Ctrl+V; the text stays on the clipboard, unless
+        /// restore puts the user's clipboard back after the paste.
+        /// </summary>
+        public static async void PasteInto(IntPtr h, string text, string okMessage = null, ClipBackup restore = null)
         {
             Clip.SetText(text);
             if (h == IntPtr.Zero || !Native.IsWindow(h))
@@ -366,11 +370,15 @@ namespace Fenlator
             }
             Native.SendCtrl('v');
             Toast.Pop(okMessage ?? L.T("Đã dán vào ô chat (nếu chưa thấy, bấm vào ô chat rồi Ctrl+V)"), ToastKind.Ok, 2500);
+            if (restore == null) return;
+            // The target app reads the clipboard when it handles Ctrl+V, so the old content waits a moment.
+            await System.Threading.Tasks.Task.Delay(400);
+            restore.Restore();
         }
 
-        public static TranslatePopup ShowPopup(TranslateResult r, IntPtr chat, bool viewOnly, Point near)
+        public static TranslatePopup ShowPopup(TranslateResult r, IntPtr chat, bool viewOnly, Point near, string replaceText = null)
         {
-            TranslatePopup p = new TranslatePopup(r, chat, viewOnly);
+            TranslatePopup p = new TranslatePopup(r, chat, viewOnly, replaceText);
             p.ShowNear(near);
             return p;
         }

@@ -11,7 +11,7 @@ namespace Fenlator
 {
     internal static class Gemini
     {
-        private const string Base = "https://generativelanguage.googleapis.com/v1beta/models";
+        private static readonly string Base = Environment.GetEnvironmentVariable("FENLATOR_GEMINI_BASE") ?? "https://generativelanguage.googleapis.com/v1beta/models";
         private static readonly Dictionary<string, DateTime> coolUntil = new Dictionary<string, DateTime>();
         private static readonly object coolGate = new object();
         private static readonly HashSet<string> missing = new HashSet<string>();
