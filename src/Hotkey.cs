@@ -50,6 +50,8 @@ namespace Fenlator {
             if (name == "~") return Keys.Oemtilde;
             if (name.Length == 1 && char.IsDigit(name[0])) return Keys.D0 + (name[0] - '0');
             Keys k;
+            // Only a key's name: Enum.TryParse would also take "65" or "A,B".
+            if (!char.IsLetter(name[0]) || name.IndexOf(',') >= 0) return Keys.None;
             if (!Enum.TryParse(name, true, out k) || !Enum.IsDefined(typeof(Keys), k)) return Keys.None;
             // Phim bo tro (ControlKey, LWin...) khong duoc lam phim chinh.
             switch (k) {

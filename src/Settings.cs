@@ -181,7 +181,7 @@ namespace Fenlator {
                         ? Langs.Norm(Json.GetStr(p, "mine", "")) : "";
                     // Only the first stored pair's "mine" counts, and only when my_language was
                     // absent or unknown; later pairs cannot override it.
-                    if (pm != "" && s.Pairs.Count == 0) mine = pm;
+                    if (pm != "" && mine == "" && s.Pairs.Count == 0) mine = pm;
                     s.Pairs.Add(new Pair(Json.GetBool(p, "enabled", true), hk, partner));
                     // At most 4 pairs are kept; extra entries in the file are dropped.
                     if (s.Pairs.Count >= 4) break;
