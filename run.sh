@@ -20,6 +20,8 @@ case "$1" in
 build) build ;;
 test)
     build
+    # The tests start the Gemini stand-in on this port themselves.
+    export FENLATOR_GEMINI_BASE="http://127.0.0.1:${FENLATOR_TEST_PORT:-18765}/v1beta/models"
     dotnet test tests/Fenlator.Tests --no-build -nologo
     ;;
 start)
