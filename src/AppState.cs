@@ -64,6 +64,7 @@ namespace Fenlator
         {
             ui = new Control();
             ui.CreateControl();
+            toast = new Toast();
             msg = new MsgWindow();
             msg.OnOpenSettings = () => OpenSettings(0);
             watcher = new KeyboardWatcher(ui);
