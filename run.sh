@@ -22,6 +22,8 @@ test)
     build
     # The tests start the Gemini stand-in on this port themselves.
     export FENLATOR_GEMINI_BASE="http://127.0.0.1:${FENLATOR_TEST_PORT:-18765}/v1beta/models"
+    # A fresh foreground app for the desktop stand-in.
+    export WIN32_STUB_DIR=$(mktemp -d)
     dotnet test tests/Fenlator.Tests --no-build -nologo
     ;;
 start)

@@ -251,7 +251,7 @@ def answer(body, ocr_langs):
     if mode == "fix":
         out = {"source_language": source, "target_language": source, "translation": proofread(text, source)}
     else:
-        result = "[%s] %s" % (NATIVE.get(target, target), text) if text.strip() else ""
+        result = "[%s] %s" % (NATIVE.get(target, target), text.strip()) if text.strip() else ""
         out = {"source_language": source, "target_language": target}
         if image is not None or '"original"' in prompt:
             out["original"] = text

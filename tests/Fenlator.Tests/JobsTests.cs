@@ -138,31 +138,29 @@ public class JobsTests
         App.Glossary.Items.Add(E("Đơn hàng", "order", "en", ""));
         App.History.Clear();
         App.AddHistory(new TranslateResult { Source = "vi", Target = "en", Original = "xin chào", Translation = "hello" });
-        var f = new SettingsForm(0);
-        try
+        string[] errors = UiThread.Do(() =>
         {
+            var f = new SettingsForm(0);
+            var found = new List<string>();
             f.Show();
             Application.DoEvents();
             for (int i = 0; i < Sidebar.PageCount; i++)
             {
                 f.ShowPage(i);
                 Application.DoEvents();
-                Assert.True(PageError(f) == null, "page " + i + ": " + PageError(f));
-                Assert.True(f.PageControlCount > 1, "page " + i + " is empty");
+                if (PageError(f) != null || f.PageControlCount <= 1) found.Add("page " + i + ": " + PageError(f));
             }
             // A language switch rebuilds the open page (posted to the form's thread).
             App.SetUiLanguage("vi");
             Application.DoEvents();
-            Assert.Null(PageError(f));
-            Assert.Contains(All(f.Controls).OfType<Label>(), l => l.Text == "Ủng hộ & góp ý");
-        }
-        finally
-        {
+            if (PageError(f) != null || !All(f.Controls).OfType<Label>().Any(l => l.Text == "Ủng hộ & góp ý")) found.Add("after vi: " + PageError(f));
             App.SetUiLanguage("en");
             f.Close();
             f.Dispose();
-            App.Glossary.Items.Clear();
-        }
+            return found.ToArray();
+        });
+        App.Glossary.Items.Clear();
+        Assert.Empty(errors);
     }
 
     [Fact]
@@ -183,7 +181,7 @@ public class JobsTests
 
             foreach (var c in new[] { new[] { "vi", "Chung" }, new[] { "zh", "常规" }, new[] { "en", "General" } })
             {
-                App.SetUiLanguage(c[0]);
+                UiThread.Do(() => App.SetUiLanguage(c[0]));
                 Assert.Equal(c[0], L.Ui);
                 Assert.Equal(c[0], App.Cfg.UiLanguage);
                 Assert.Equal(c[1], Sidebar.Names[0]);
@@ -193,7 +191,7 @@ public class JobsTests
         {
             Theme.Changed -= count;
             Theme.Apply("light");
-            App.SetUiLanguage("en");
+            UiThread.Do(() => App.SetUiLanguage("en"));
         }
     }
 }
