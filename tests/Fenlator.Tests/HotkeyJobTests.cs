@@ -113,6 +113,20 @@ public class HotkeyJobTests : IClassFixture<RunningApp>
     }
 
     [Fact]
+    public void TheOldAutoHotkeyVersionIsFoundByItsWindow()
+    {
+        File.WriteAllText(Path.Combine(app.Desk, "class"), "AutoHotkey");
+        try
+        {
+            File.WriteAllText(Path.Combine(app.Desk, "title"), @"C:\Tools\dichnhanh.ahk - AutoHotkey v1.1");
+            Assert.Single(Win.FindOldAhkWindows());
+            File.WriteAllText(Path.Combine(app.Desk, "title"), "Other script");
+            Assert.Empty(Win.FindOldAhkWindows());
+        }
+        finally { File.Delete(Path.Combine(app.Desk, "class")); }
+    }
+
+    [Fact]
     public void ASecondStartOpensTheFirstOnesSettings()
     {
         Process second = Process.Start(new ProcessStartInfo("mono", "\"" + typeof(App).Assembly.Location + "\"") { UseShellExecute = false });
