@@ -62,7 +62,7 @@ namespace Fenlator
         }
 
         /// <summary>Paused, our own window, or an app outside Cfg.Apps (when AllApps is off): nothing happens.</summary>
-        internal static bool Allowed(IntPtr fg, string process)
+        static bool Allowed(IntPtr fg, string process)
         {
             if (Paused || Win.IsOwn(fg)) return false;
             if (Cfg.AllApps) return true;
