@@ -61,13 +61,17 @@ namespace Fenlator
             if (RegionSelector.IsOpen) RegionSelector.Current.Cancel();
         }
 
-        /// <summary>Paused, our own window, or an app outside Cfg.Apps (when AllApps is off): nothing happens.</summary>
-        static bool Allowed(IntPtr fg, string process)
+        /// <summary>
+        /// Paused, our own window, or an app outside Cfg.Apps (when AllApps is off): nothing happens.
+        /// Without an API key the toast says where to enter one.
+        /// </summary>
+        static bool Ready(IntPtr fg, string process)
         {
             if (Paused || Win.IsOwn(fg)) return false;
-            if (Cfg.AllApps) return true;
-            foreach (string a in Cfg.Apps) if (AppNames.Matches(a, process)) return true;
-            return false;
+            bool allowed = Cfg.AllApps;
+            foreach (string a in Cfg.Apps) allowed |= AppNames.Matches(a, process);
+            if (allowed && Cfg.ApiKey == "") Toast.Pop(L.T("Chưa có API key Gemini – mở Cài đặt để nhập"), ToastKind.Error, 4000);
+            return allowed && Cfg.ApiKey != "";
         }
 
         /// <summary>
@@ -78,8 +82,7 @@ namespace Fenlator
         {
             Grab g = new Grab { Window = Native.GetForegroundWindow() };
             g.Process = Win.ProcessNameOf(g.Window);
-            if (!Allowed(g.Window, g.Process)) return null;
-            if (Cfg.ApiKey == "") { Toast.Pop(L.T("Chưa có API key Gemini – mở Cài đặt để nhập"), ToastKind.Error, 4000); return null; }
+            if (!Ready(g.Window, g.Process)) return null;
             Task<ProbeResult> probe = FocusProbe.Start();
             g.Backup = ClipBackup.Save();
             try { Clipboard.Clear(); } catch { }
@@ -215,8 +218,7 @@ namespace Fenlator
         static void TranslateRegion()
         {
             IntPtr fg = Native.GetForegroundWindow();
-            if (RegionSelector.IsOpen || !Allowed(fg, Win.ProcessNameOf(fg))) return;
-            if (Cfg.ApiKey == "") { Toast.Pop(L.T("Chưa có API key Gemini – mở Cài đặt để nhập"), ToastKind.Error, 4000); return; }
+            if (RegionSelector.IsOpen || !Ready(fg, Win.ProcessNameOf(fg))) return;
             RegionSelector.Begin(async (bmp, rect) =>
             {
                 byte[] png;
