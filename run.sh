@@ -32,6 +32,7 @@ start)
     export WIN32_STUB_DIR="${WIN32_STUB_DIR:-/tmp/fenlator-desktop}"
     mkdir -p "$WIN32_STUB_DIR"
     for f in selection pasted keys; do touch "$WIN32_STUB_DIR/$f"; done
+    : > "$WIN32_STUB_DIR/keys"   # a new start replays no key pressed in the last run
     [ -s "$WIN32_STUB_DIR/focus" ] || echo edit > "$WIN32_STUB_DIR/focus"
     [ -s "$WIN32_STUB_DIR/process" ] || echo Zalo > "$WIN32_STUB_DIR/process"
     if [ -z "$DISPLAY" ]; then

@@ -155,7 +155,7 @@ namespace Fenlator
         {
             SaveNow();
             if (watcher != null) watcher.Stop();
-            if (msg != null) { msg.UnregisterAll(); msg.DestroyHandle(); }
+            if (msg != null) msg.UnregisterAll();
             if (tray != null) tray.Visible = false;
             Application.Exit();
         }
