@@ -19,15 +19,14 @@ namespace Fenlator {
 
         // "zh-CN", " EN " -> "zh", "en"; null hoac ma la -> "".
         public static string Norm(string code) {
-            string c = (code ?? "").Trim().ToLowerInvariant();
-            int cut = c.IndexOfAny(new[] { '-', '_' });
-            if (cut >= 0) c = c.Substring(0, cut);
-            foreach (Lang l in All) if (l.Code == c) return c;
-            return "";
+            Lang l = Get(code);
+            return l != null ? l.Code : "";
         }
 
         public static Lang Get(string code) {
-            string c = Norm(code);
+            string c = (code ?? "").Trim().ToLowerInvariant();
+            int cut = c.IndexOfAny(new[] { '-', '_' });
+            if (cut >= 0) c = c.Substring(0, cut);
             foreach (Lang l in All) if (l.Code == c) return l;
             return null;
         }
@@ -70,7 +69,8 @@ namespace Fenlator {
         public static string Parse(string text, string def) {
             string t = (text ?? "").Trim().ToLowerInvariant();
             if (t == "") return def;
-            if (Get(t) != null) return Norm(t);
+            Lang g = Get(t);
+            if (g != null) return g.Code;
             foreach (Lang l in All)
                 if (t == l.Vi.ToLowerInvariant() || t == L.ZhName(l.Code) || t.Contains(l.En.ToLowerInvariant())) return l.Code;
             return def;
