@@ -285,10 +285,10 @@ namespace Fenlator {
         }
 
         /// <summary>
-        /// Every key, including Tab and arrow keys, is delivered to this box so that it can be
-        /// recorded.
+        /// While recording, every key, including Tab and arrow keys, is delivered to this box so
+        /// that it can be recorded; otherwise Tab and Shift+Tab move the focus on.
         /// </summary>
-        protected override bool IsInputKey(Keys k) { return true; }
+        protected override bool IsInputKey(Keys k) { return recording || (k & Keys.KeyCode) != Keys.Tab; }
 
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData) {
             // While recording, command-key handling is skipped so shortcuts reach OnKeyDown

@@ -144,6 +144,13 @@ public class JobsTests
             var found = new List<string>();
             f.Show();
             Application.DoEvents();
+            // Tab moves the focus on from a hotkey box that is not recording.
+            f.ShowPage(1);
+            Application.DoEvents();
+            HotkeyBox hb = All(f.Controls).OfType<HotkeyBox>().First();
+            hb.Focus();
+            Message tab = Message.Create(hb.Handle, 0x100, (IntPtr)Keys.Tab, IntPtr.Zero);
+            if (!hb.Focused || !hb.PreProcessMessage(ref tab) || hb.Focused) found.Add("Tab stays in the hotkey box");
             for (int i = 0; i < Sidebar.PageCount; i++)
             {
                 f.ShowPage(i);
