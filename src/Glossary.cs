@@ -33,7 +33,11 @@ namespace Fenlator {
                     // Entries whose source is blank or only spaces are skipped.
                     if (e.Source.Trim() != "") Items.Add(e);
                 }
-            } catch (Exception ex) { Log.Write("glossary.json lỗi: " + ex.Message); }
+            } catch (Exception ex) {
+                Log.Write("glossary.json lỗi: " + ex.Message);
+                // The unreadable file is kept beside it, since the next Save overwrites it.
+                try { File.Copy(Paths.GlossaryFile, Paths.GlossaryFile + ".bak", true); } catch { }
+            }
         }
 
         public void Save() {

@@ -93,6 +93,14 @@ public class JobsTests
         var again = new GlossaryStore();
         again.Load();
         Assert.Equal(Dump(back), Dump(again));
+
+        // A glossary.json that can't be read is kept aside before the next save overwrites it.
+        string bad = "[{\"source\":\"khách\",";
+        File.WriteAllText(Paths.GlossaryFile, bad);
+        again.Load();
+        again.Items.Add(E("SKU", "SKU", "all", ""));
+        again.Save();
+        Assert.Equal(bad, File.ReadAllText(Paths.GlossaryFile + ".bak"));
     }
 
     [Fact]
