@@ -37,6 +37,7 @@ namespace Fenlator
         private Point start;
         private Rectangle sel;
         private bool dragging;
+        private Rectangle hintRc;
         private readonly SolidBrush dim = new SolidBrush(Color.FromArgb(120, 0, 0, 0));
 
         private RegionSelector(Action<Bitmap, Rectangle> onDone)
@@ -105,9 +106,11 @@ namespace Fenlator
             // drawn above the selection.
             r.Inflate(Ui.S(40), Ui.S(40));
             Invalidate(r);
-            // The hint can move to another monitor as the cursor moves, so its area is repainted
-            // too.
-            Invalidate(HintRect());
+            // The hint can move to another monitor as the cursor moves, so its last area and its
+            // new one are repainted too.
+            Invalidate(hintRc);
+            hintRc = HintRect();
+            Invalidate(hintRc);
         }
 
         protected override void OnMouseDown(MouseEventArgs e)
