@@ -469,7 +469,10 @@ namespace Fenlator
             float target = dir == 0 ? Ui.Big.SizeInPoints : Math.Max(FontMin, Math.Min(FontMax, cur + dir * 1.5f));
             // At either limit nothing changes, so nothing is saved or laid out again.
             if (Math.Abs(target - cur) < 0.05f) return;
+            Font old = transBox.Font;
             transBox.Font = dir == 0 ? Ui.Big : new Font(Ui.Big.FontFamily, target);
+            // The replaced size's own font is released; the shared Ui.Big is kept.
+            if (old != Ui.Big) old.Dispose();
             // A stored 0 means "default", which Build treats as anything below 9.
             App.Cfg.PopupFont = dir == 0 ? 0 : target;
             App.SaveSoon();
