@@ -40,7 +40,7 @@ namespace Fenlator {
             }
         }
 
-        public void Save() {
+        public bool Save() {
             try {
                 var arr = new List<object>();
                 foreach (var e in Items) {
@@ -50,7 +50,8 @@ namespace Fenlator {
                     });
                 }
                 Files.WriteAtomic(Paths.GlossaryFile, Json.Write(arr));
-            } catch (Exception ex) { Log.Write("Không lưu được từ điển: " + ex.Message); }
+                return true;
+            } catch (Exception ex) { Log.Write("Không lưu được từ điển: " + ex.Message); return false; }
         }
 
         public static string LangLabel(string code) {
@@ -101,7 +102,8 @@ namespace Fenlator {
                 // Counts both new and updated rows.
                 n++;
             }
-            Save();
+            // Rows that could not be stored are reported as a failure, not counted as imported.
+            if (!Save()) throw new IOException(L.T("Không ghi được file: ") + Paths.GlossaryFile);
             return n;
         }
 
