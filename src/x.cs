@@ -389,9 +389,10 @@ namespace Fenlator
         }
 
         /// <summary>
-        /// Clears the highlight when the pointer leaves through the glyph area.
+        /// Clears the highlight and the hand cursor when the pointer leaves through the glyph
+        /// area.
         /// </summary>
-        protected override void OnMouseLeave(EventArgs e) { rightHover = false; base.OnMouseLeave(e); }
+        protected override void OnMouseLeave(EventArgs e) { rightHover = false; Cursor = Cursors.IBeam; base.OnMouseLeave(e); }
 
         protected override void OnMouseClick(MouseEventArgs e)
         {
