@@ -44,7 +44,7 @@ namespace Fenlator {
 
         // chạy probe ở luồng nền, KHÔNG cho luồng chính chờ
         public static Task<ProbeResult> Start() {
-            return Task.Run(() => { var sw = Environment.TickCount; var r = Probe(); r.Ms = Environment.TickCount - sw; r.Detail += " probe=" + r.Ms + "ms"; return r; });
+            return Task.Run(() => { var start = Environment.TickCount; var r = Probe(); r.Ms = Environment.TickCount - start; r.Detail += " probe=" + r.Ms + "ms"; return r; });
         }
 
         // chờ tối đa ms; quá giờ coi như "không biết"

@@ -192,9 +192,9 @@ namespace Fenlator
                     if (text[j] < 'a') lower = false;
                     j++;
                 }
-                var embeddedA = (i > 0 && text[i - 1] >= lo && text[i - 1] <= hi) ||
-                                (j < text.Length && text[j] >= lo && text[j] <= hi);
-                if (lower && j - i <= 4 && embeddedA) return true;
+                var embedded = (i > 0 && text[i - 1] >= lo && text[i - 1] <= hi) ||
+                               (j < text.Length && text[j] >= lo && text[j] <= hi);
+                if (lower && j - i <= 4 && embedded) return true;
                 // Skips past the whole ASCII run. The loop increment then also skips the character
                 // that ended it, which is not an ASCII letter.
                 i = j;
@@ -241,7 +241,7 @@ namespace Fenlator
             var o = new Outcome();
             var image = req.Png != null;
             var socketRetried = false;
-            var badSchemaRetried = false;
+            var brokenTextRetried = false;
             var wrongLangRetried = false;
             var f = req;
             int from;
@@ -292,9 +292,9 @@ namespace Fenlator
                     if (broken || mixed)
                     {
                         o.Error = new Exception(L.F("AI trả về chữ bị lỗi ({0})", model));
-                        if (!badSchemaRetried)
+                        if (!brokenTextRetried)
                         {
-                            badSchemaRetried = true;
+                            brokenTextRetried = true;
                             attempt--;
                             continue;
                         }
