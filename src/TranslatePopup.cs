@@ -36,7 +36,7 @@ namespace Fenlator
         private XButton sendBtn, copyReplyBtn;
         private bool replyOpen;
         private TextBox transBox;
-        private XButton closeBtn, copyBtn, speakBtn, replaceBtnF;
+        private XButton closeBtn, copyBtn, speakBtn, replaceBtn;
         private GlyphLabel gripLbl;
         private Label origLbl, noteLbl, replyHint;
         private DividerLine replyLine;
@@ -334,7 +334,7 @@ namespace Fenlator
             }
 
             // ---- nút hành động ở đáy (Relayout neo chúng vào mép dưới)
-            this.copyBtn = copyBtn; this.speakBtn = speakBtn; replaceBtnF = replaceBtn;
+            this.copyBtn = copyBtn; this.speakBtn = speakBtn; this.replaceBtn = replaceBtn;
             copyBtn.Location = new Point(pad, y);
             copyBtn.Click += (s, e) => { Clip.SetText(res.Translation); App.Toast.Pop(L.T("Đã sao chép bản dịch"), ToastKind.Ok, 1200); };
             Controls.Add(copyBtn);
@@ -419,7 +419,7 @@ namespace Fenlator
             speakBtn.Location = new Point(copyBtn.Right + Ui.S(8), btnY);
             int rightX = w - pad;
             if (replyBtn != null) { replyBtn.Location = new Point(rightX - replyBtn.Width, btnY); rightX = replyBtn.Left - Ui.S(8); }
-            if (replaceBtnF != null) replaceBtnF.Location = new Point(rightX - replaceBtnF.Width, btnY);
+            if (replaceBtn != null) replaceBtn.Location = new Point(rightX - replaceBtn.Width, btnY);
 
             int textBottom = btnY - Ui.S(16);
             if (noteLbl != null)
