@@ -1208,7 +1208,7 @@ namespace Fenlator
 
         void PageHistory(PageBuilder b)
         {
-            b.Header(L.T("Lịch sử dịch"), L.F("{0} lần dịch gần nhất", 100));
+            b.Header(L.T("Lịch sử dịch"), L.F("{0} lần dịch gần nhất", HistoryStore.Max));
             XTextBox search = new XTextBox();
             search.Width = Ui.S(330);
             search.LeftGlyph = "\uE721";
@@ -1460,7 +1460,7 @@ namespace Fenlator
             c.Title(L.T("Ủng hộ & góp ý"));
             c.Help(L.F("Fenlator miễn phí. Muốn góp ý, báo lỗi ({0}) hay mời tác giả một ly cà phê, mở trang Ủng hộ & góp ý nhé.", Donate.ContactEmail));
             XButton goDonate = new XButton(L.T("Mở trang Ủng hộ & góp ý"), BtnStyle.Primary, "\uEB52");
-            goDonate.Click += (s, e) => ShowPage(6);
+            goDonate.Click += (s, e) => ShowPage(Sidebar.DonatePage);
             c.At(goDonate, 0);
             c.Space(goDonate.Height + Ui.S(8));
             b.Add(c);

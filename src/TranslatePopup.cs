@@ -114,7 +114,7 @@ namespace Fenlator
             bool l = p.X < m, r = p.X >= w - m, t = p.Y < m, b = p.Y >= h - m;
             // Corners are checked before sides, so a point near two edges resizes diagonally.
             // These are the Win32 HTTOPLEFT, HTTOPRIGHT, HTBOTTOMLEFT and HTBOTTOMRIGHT codes.
-            if (t && l) return 13; if (t && r) return 14; if (b && l) return 16; if (b && r) return 17;
+            if (t && l) return 13; if (t && r) return 14; if (b && l) return 16; if (b && r) return HTBOTTOMRIGHT;
             if (l) return 10; if (r) return 11; if (t) return 12; if (b) return 15;
             return 0;
         }
@@ -298,7 +298,7 @@ namespace Fenlator
             tb.Multiline = true; tb.ReadOnly = true; tb.BorderStyle = BorderStyle.None;
             tb.BackColor = P.Card; tb.ForeColor = P.Text;
             // A stored font size below 9 (including 0, meaning default) uses the default big font.
-            tb.Font = App.Cfg.PopupFont >= 9 ? new Font(Ui.Big.FontFamily, App.Cfg.PopupFont) : Ui.Big;
+            tb.Font = App.Cfg.PopupFont >= FontMin ? new Font(Ui.Big.FontFamily, App.Cfg.PopupFont) : Ui.Big;
             tb.Text = WinNewlines(res.Translation); tb.TabStop = false;
             transTop = y;
             int maxTransH = App.Cfg.PopupTransH > 0
@@ -691,7 +691,7 @@ namespace Fenlator
             Point? anchor = null;
             if (Current != null && Current != this && !Current.IsDisposed && Current.Visible)
                 anchor = Current.Location;
-            else if (App.Cfg.PopupPlacement == "last" && App.Cfg.PopupX != -100000)
+            else if (App.Cfg.PopupPlacement == "last" && App.Cfg.PopupX != Settings.NoPos)
                 anchor = new Point(App.Cfg.PopupX, App.Cfg.PopupY);   // kể cả là -1,-1 — một điểm thật trên màn hình kề trái đấy
 
             if (anchor != null)
