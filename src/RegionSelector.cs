@@ -186,7 +186,6 @@ namespace Fenlator
             }
 
             Draw.Smooth(g);
-            Palette p = Theme.P;
             if (sel.Width > 0 && sel.Height > 0)
             {
                 using (Pen pen = new Pen(Color.FromArgb(255, 59, 130, 246), Ui.S(2)))
