@@ -62,14 +62,14 @@ namespace Fenlator
             new[]{"[Ảnh] ","[Image] ","[图片] "},
             new[]{"Tất cả","All","全部"},
             new[]{"Từ gốc,Dịch thành,Ngôn ngữ,Ghi chú","Source,Translation,Language,Note","原文,译文,语言,备注"},
-            // GiHelp1
+            // Donate.ShareText
             new[]{"Fenlator: bôi đen chữ rồi bấm phím tắt là dịch 2 chiều Việt ⇄ Anh/Trung/Nhật/Hàn và sửa chính tả ngay trong Zalo, WeChat, Messenger, Facebook. Dùng Google Gemini, miễn phí.",
                   "Fenlator: select text and press a hotkey to translate both ways (Vietnamese ⇄ English/Chinese/Japanese/Korean) and fix spelling right inside Zalo, WeChat, Messenger, Facebook. Powered by Google Gemini, free.",
                   "Fenlator：选中文字后按快捷键，即可在 Zalo、微信、Messenger、Facebook 里双向翻译（越南语 ⇄ 英/中/日/韩）并纠正拼写。基于 Google Gemini，免费。"},
-            // GiFeedback
+            // Donate.FeedbackMailto
             new[]{"Góp ý Fenlator {0}","Fenlator {0} feedback","Fenlator {0} 反馈"},
             new[]{"Nội dung góp ý / lỗi gặp phải:","Your feedback / the problem you ran into:","反馈内容 / 遇到的问题："},
-            // GeminiClient
+            // Gemini
             new[]{"Quá thời gian chờ","Timed out","等待超时"},
             new[]{"AI trả về chữ bị lỗi ({0})","The AI returned garbled text ({0})","AI 返回了乱码（{0}）"},
             new[]{"Chưa chọn model AI nào","No AI model selected","未选择任何 AI 模型"},
@@ -107,7 +107,7 @@ namespace Fenlator
             new[]{"Máy không có bộ đọc giọng nói","This PC has no text-to-speech engine","这台电脑没有语音朗读引擎"},
             new[]{"Máy chưa cài giọng đọc {0} (Cài đặt Windows > Thời gian & ngôn ngữ > Giọng nói)","No {0} voice installed (Windows Settings > Time & language > Speech)","未安装{0}语音（Windows 设置 > 时间和语言 > 语音）"},
             new[]{"Không đọc được: ","Couldn't read aloud: ","无法朗读："},
-            // Popup
+            // TranslatePopup
             new[]{"Sao chép","Copy","复制"},
             new[]{"Đọc to","Read aloud","朗读"},
             new[]{"Thay chữ","Replace text","替换文字"},
@@ -158,10 +158,10 @@ namespace Fenlator
             new[]{"Đã thay bằng bản dịch (Ctrl+Z để lấy lại câu cũ)","Replaced with the translation (Ctrl+Z to undo)","已替换为译文（Ctrl+Z 撤销）"},
             new[]{"Đang dịch…","Translating…","正在翻译…"},
             new[]{"Đã sao chép câu trả lời đã dịch","Translated reply copied","已复制翻译后的回复"},
-            // OcrRegion
+            // RegionSelector, ThemedDialog
             new[]{"Kéo chọn vùng chữ cần dịch  ·  Thả chuột để dịch  ·  Esc để huỷ","Drag over the text to translate  ·  Release to translate  ·  Esc to cancel","拖选要翻译的文字区域  ·  松开鼠标即翻译  ·  Esc 取消"},
             new[]{"Huỷ","Cancel","取消"},
-            // EntryDialog
+            // GlossaryDialog
             new[]{"Thêm từ","Add term","添加词条"},
             new[]{"Sửa từ","Edit term","编辑词条"},
             new[]{"Ví dụ: áo thun","e.g. áo thun","例如：áo thun"},
@@ -171,10 +171,10 @@ namespace Fenlator
             new[]{"Không bắt buộc","Optional","可选"},
             new[]{"Lưu","Save","保存"},
             new[]{"Chưa nhập từ gốc","Enter the source term","请输入原文"},
-            // HotkeyPicker
+            // HotkeyDialog
             new[]{"Đổi phím tắt","Change hotkey","更改快捷键"},
             new[]{"Bấm tổ hợp phím mới. Cần có Ctrl, Alt hoặc Shift, ví dụ Ctrl + Alt + E.","Press the new key combination. It must include Ctrl, Alt or Shift, e.g. Ctrl + Alt + E.","请按新的组合键，需包含 Ctrl、Alt 或 Shift，例如 Ctrl + Alt + E。"},
-            // AppPicker
+            // AppPickerDialog
             new[]{"Thêm ứng dụng","Add app","添加应用"},
             new[]{"Chọn một ứng dụng đang mở, hoặc gõ tên tiến trình (tên file .exe, không cần đuôi).","Pick an open app, or type its process name (the .exe file name, without the extension).","选择一个已打开的应用，或输入进程名（.exe 文件名，不含扩展名）。"},
             new[]{"Tên tiến trình","Process name","进程名"},
@@ -215,7 +215,7 @@ namespace Fenlator
             new[]{"Góp ý, báo lỗi…","Feedback, report a bug…","反馈、报告问题…"},
             new[]{"Mời tác giả ly cà phê ☕","Buy the author a coffee ☕","请作者喝杯咖啡 ☕"},
             new[]{"Thoát","Quit","退出"},
-            // SettingsCtl / TabGeneral / SectionCard hints
+            // SettingsForm pages and card hints
             new[]{"✓ Đã lưu tự động","✓ Saved automatically","✓ 已自动保存"},
             new[]{"✓ Đã lưu","✓ Saved","✓ 已保存"},
             new[]{"Lỗi hiển thị trang: ","Couldn't show this page: ","页面显示出错："},
